@@ -8,10 +8,11 @@ namespace Register.Tests
     {
         ClientFunction cf = new ClientFunction();
 
+        //有几块启用的网卡时，GetMAC 把它们的 MAC 连在一起
         [Fact]
         public void GetMACGivesMacAndIPOfAnAdapter()
         {
-            Assert.Matches(new Regex(@"^([0-9A-F]{2}:){5}[0-9A-F]{2}\|\d{1,3}(\.\d{1,3}){3}$"), cf.GetMAC());
+            Assert.Matches(new Regex(@"^(([0-9A-F]{2}:){5}[0-9A-F]{2})+\|\d{1,3}(\.\d{1,3}){3}$"), cf.GetMAC());
         }
 
         [Fact]
