@@ -63,10 +63,10 @@ namespace regsiter
                 {
                     MAC += mo["MACAddress"].ToString();
 
-                    string[] ss = (string[])mo["IPAddress"];
-                    if (ss.Length > 0)
+                    string[] IPAddresses = (string[])mo["IPAddress"];
+                    if (IPAddresses.Length > 0)
                     {
-                        IPName = ss[0];
+                        IPName = IPAddresses[0];
                     }
                 }
 

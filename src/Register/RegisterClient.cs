@@ -378,8 +378,8 @@ namespace regsiter
                             ErrMsg = "该MAC已超过允许的授权次数";
                             break;
                         default:
-                            string[] AA = Val.Split(',');
-                            ErrMsg = "<br>客户标识码: " + AA[1] + "<br>合法授权码: " + MacCode;
+                            string[] Vals = Val.Split(',');
+                            ErrMsg = "<br>客户标识码: " + Vals[1] + "<br>合法授权码: " + MacCode;
                             check = true;
                             break;
                     }
