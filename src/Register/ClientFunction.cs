@@ -33,8 +33,6 @@ namespace regsiter
                 //返回内容
                 reString = System.Text.Encoding.UTF8.GetString(responseData);
 
-                postData = null;
-                responseData = null;
                 webClient.Dispose();
 
 
@@ -118,8 +116,7 @@ namespace regsiter
             {
                 return false;
             }
-            char[] charArray = new char[str.Length];
-            charArray = str.ToCharArray();
+            char[] charArray = str.ToCharArray();
             for (int i = 0; i < charArray.Length; i++)
             {
                 if (charArray[i] < '0' || charArray[i] > '9')

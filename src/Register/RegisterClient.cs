@@ -27,8 +27,7 @@ namespace regsiter
         //客户端在线检查，并需要将客户码返回用于公司管理
         public bool CheckKeyOnline(out string ErrMsg)
         {
-            string[] MAC;
-            MAC = cf.GetMAC().Split('|');
+            string[] MAC = cf.GetMAC().Split('|');
 
             string MacCode = cf.GetMacCodeForKey(info.SysType, MAC[0]);
             try
@@ -105,8 +104,7 @@ namespace regsiter
         //客户端在线检查，并需要将客户码返回用于公司管理
         public int CheckState(out string ErrMsg)
         {
-            string[] MAC;
-            MAC = cf.GetMAC().Split('|');
+            string[] MAC = cf.GetMAC().Split('|');
 
             string MacCode = cf.GetMacCodeForKey(info.SysType, MAC[0]);
             try
@@ -386,7 +384,7 @@ namespace regsiter
 
                    
 
-                    if (check == true)//提交服务器完成，开始生成许可证,并保存许可证到文件
+                    if (check)//提交服务器完成，开始生成许可证,并保存许可证到文件
                     {
 
                         info.HIDCode = Val.Split(',')[2];
