@@ -1,13 +1,6 @@
 using System;
 using System.Web;
-using System.Web.Security;
-using System.Web.UI;
-using System.Web.UI.WebControls;
-using System.Web.UI.WebControls.WebParts;
-using System.Web.UI.HtmlControls;
-using System.Management;
 using System.IO;
-using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
@@ -20,7 +13,7 @@ namespace regsiter
         string filepath = "";
         public RegisterClient(string SysType)
         {
-            filepath = System.Web.HttpContext.Current.Server.MapPath("/") + "/info.key";
+            filepath = HttpContext.Current.Server.MapPath("/") + "/info.key";
             info.SysType = SysType;
         }
 
